@@ -31,7 +31,7 @@ namespace NAudio.CoreAudioApi
     public enum DataFlow { Render, Capture, All }
     public enum Role { Console, Multimedia, Communications }
     [Flags]
-    public enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 8, All = 15 }
+    public enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 8 }
     public struct PropertyKey { }
 
     public class AudioEndpointVolume
