@@ -39,8 +39,8 @@ namespace NaudioPlayer
         /// <summary>
         /// Matches by substring in either direction, because WaveOut product names can be shorter
         /// than endpoint friendly names. The first WaveOut match fixes the device number, and the
-        /// last matching endpoint supplies the MMDevice and ID. UseAlternativePlaybackDevice always
-        /// ends equal to the return value.
+        /// last matching endpoint supplies the MMDevice and ID, and with none ever matched it
+        /// returns false. UseAlternativePlaybackDevice always ends equal to the return value.
         /// </summary>
         public bool EnableAlternativePlaybackDevice(string DeviceName)
         {
@@ -64,6 +64,7 @@ namespace NaudioPlayer
                                 AlternativePlaybackDeviceID = device[waveDevice].ID;
                             }
                         }
+                        UseAlternativePlaybackDevice = AlternativePlaybackDevice != null;
                         return UseAlternativePlaybackDevice;
                     }
                 }
@@ -272,10 +273,12 @@ namespace NaudioPlayer
             }
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug(@"\\\                            ///");
 
-            var currentDevice = UseAlternativePlaybackDevice ? AlternativePlaybackDevice.FriendlyName.ToString() : deviceEnum.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).FriendlyName.ToString();
+            // A default endpoint exists only while some render endpoint is active.
+            bool defaultExists = WaitForAudioEndPoint();
+            var currentDevice = UseAlternativePlaybackDevice ? AlternativePlaybackDevice.FriendlyName.ToString() : defaultExists ? deviceEnum.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).FriendlyName.ToString() : "";
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug("Using: " + currentDevice);
 
-            var currentID = UseAlternativePlaybackDevice ? AlternativePlaybackDeviceID : deviceEnum.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).ID;
+            var currentID = UseAlternativePlaybackDevice ? AlternativePlaybackDeviceID : defaultExists ? deviceEnum.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).ID : "";
 
             if (enumerator.Count == 0)
             {
@@ -312,7 +315,8 @@ namespace NaudioPlayer
             {
                 var device_li = new NAudio.CoreAudioApi.MMDeviceEnumerator();
                 List<MMDevice> d = device_li.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active).ToList();
-                // With no active endpoint only the name is set, and the ID stays null.
+                // With no active endpoint the name says so, and the ID is still kept so that the
+                // device's return is seen.
                 if (d.Count > 0)
                 {
                     DeviceCreatedName = DefaultDevice_Created;
@@ -322,6 +326,7 @@ namespace NaudioPlayer
                 else
                 {
                     DeviceCreatedName = "No Speakers Available";
+                    AlternativePlaybackDeviceID = AlternativePlaybackDeviceID_t;
                 }
             }
             public string DeviceCreatedName = null;

@@ -166,6 +166,7 @@ namespace UltrasonicJoin_Logger
             {
                 _Log = ((int)WPCRegistry.GetValue("LogEnable") == 0 ? false : true);
             }
+            WPCRegistry.Close();
             return;
         }
 
@@ -180,6 +181,10 @@ namespace UltrasonicJoin_Logger
                 Console.WriteLine(TextToAdd);
                 // Produces "[<local time>]: text".
                 TextToAdd = TextToAdd.Insert(0, "[" + DateTime.Now.ToString() + "]: ");
+                if (System.IO.Directory.Exists(m_RecordPath) == false)
+                {
+                    System.IO.Directory.CreateDirectory(m_RecordPath);
+                }
                 filename_hub = m_RecordPath + @"/UltrasonicJoin_Hub.log";
                 using (StreamWriter outputFile = File.AppendText(filename_hub))
                 {

@@ -79,10 +79,8 @@ namespace UltrasonicJoin_Tx
                     && (VolumeStrInRegistry.Substring(i_arr, 1) != "9")) 
                 {
                     VolumeStrInRegistry = VolumeStrInRegistry.Replace(VolumeStrInRegistry.Substring(i_arr, 1), "");
-                    if (((i_arr - 1) != 0)) 
-                    {
-                        i_arr -= 1;
-                    }
+                    // Steps back, so the character that moved into i_arr is checked too.
+                    i_arr -= 1;
                 }
             }
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug("\n" + "-- UltrasonicJoin HUB --" + "\n" + "Ultrasound Proximity Beacon Publisher" + "\n" + "\n" + " Beacon information includes:" + "\n" +
@@ -235,7 +233,10 @@ namespace UltrasonicJoin_Tx
                         }
                     }
                     Speaker.RegisterSpeakerNotificaitons();
-                    Speaker.PlayToggle(Stop: false);
+                    if ((0 != String.Compare(StrRegisteredPinCode, "000000")))
+                    {
+                        Speaker.PlayToggle(Stop: false);
+                    }
                 }
             }
             // Shutdown follows the same order as a PIN change: fade, wait, then release the device

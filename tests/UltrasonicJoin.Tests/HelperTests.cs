@@ -24,7 +24,7 @@ namespace UltrasonicJoin.Tests
         }
 
         [Fact]
-        public void WithoutLogPathTheApplicationDataFolderIsStoredAndDebugClientCreatesItsFolder()
+        public void WithoutLogPathTheApplicationDataFolderIsStoredAndDebugAndDebugClientCreateIt()
         {
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string folder = Path.Combine(appData, "UltrasonicJoin");
@@ -34,6 +34,12 @@ namespace UltrasonicJoin.Tests
             UltrasonicJoinLog.Debug_Client("c");
             Assert.Equal(appData, UltrasonicJoinLog.RegGetValue(UltrasonicJoinLog.WPCRegKey, "LogPath", null));
             Assert.Matches(@"^\[.+\]: c$", File.ReadAllLines(Path.Combine(folder, "UltrasonicJoin_Client.log")).Single());
+
+            Directory.Delete(folder, true);
+            using (RegistryKey user = Registry.CurrentUser.CreateSubKey(UltrasonicJoinLog.WPCRegKey))
+                user.DeleteValue("LogPath");
+            UltrasonicJoinLog.Debug("h");
+            Assert.Matches(@"^\[.+\]: h$", File.ReadAllLines(Path.Combine(folder, "UltrasonicJoin_Hub.log")).Single());
         }
 
         [Fact]
@@ -86,7 +92,7 @@ namespace UltrasonicJoin.Tests
         }
 
         [Fact]
-        public void NotificationClientFlagsDefaultChangesOnlyInDefaultModeAndFollowsItsDevice()
+        public void NotificationClientFlagsDefaultChangesOnlyInDefaultModeAndFollowsItsDeviceEvenWithNoneActive()
         {
             Devices("Active|Desk Speakers");
             var byDefault = new TonePlayer.NotificationClientImplementation("Desk Speakers", "{01}", false);
@@ -99,6 +105,16 @@ namespace UltrasonicJoin.Tests
             Assert.True(named.TV_OFF_b);
             named.OnDeviceStateChanged("{01}", DeviceState.Active);
             Assert.False(named.TV_OFF_b);
+
+            // With no endpoint active, registration still succeeds and the device is followed.
+            Devices("Unplugged|Desk Speakers");
+            var speaker = new TonePlayer();
+            speaker.RegisterSpeakerNotificaitons();
+            speaker.UnRegisterSpeakerNotificaitons();
+            speaker.notificationClient.OnDeviceStateChanged("{01}", DeviceState.Active);
+            var waiting = new TonePlayer.NotificationClientImplementation("Desk Speakers", "{01}", true);
+            waiting.OnDeviceStateChanged("{01}", DeviceState.Unplugged);
+            Assert.True(waiting.TV_OFF_b);
         }
 
         [Fact]

@@ -72,15 +72,30 @@ namespace UltrasonicJoin.Tests
         }
 
         [Fact]
+        public void WithoutAValidPinADeviceChangeStartsNothingUntilAPinArrives()
+        {
+            SetPin("12");
+            Devices("Active|Speakers", "Active|HDMI Output");
+            Start();
+            WaitFor(() => Logged("Waiting For Valid Pin") == 1);
+            Devices("Unplugged|Speakers", "Active|HDMI Output");
+            WaitFor(() => Logged("Using: HDMI Output") == 1);
+            Thread.Sleep(300);
+            Assert.Equal(0, Played("HDMI Output"));
+            SetPin("123-456");
+            WaitFor(() => Played("HDMI Output") > 0);
+        }
+
+        [Fact]
         public void PCVolumeSetsTheDefaultEndpointLevelAndUnmutesIt()
         {
             Devices("Active|Room Speakers");
             AudioEndpointVolume volume = new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).AudioEndpointVolume;
             volume.Mute = true;
-            UltrasonicJoinLog.RegSetValue_LocalMachine(UltrasonicJoinLog.WPCRegKey, "PCVolume", "35");
+            UltrasonicJoinLog.RegSetValue_LocalMachine(UltrasonicJoinLog.WPCRegKey, "PCVolume", "5 %");
             Start();
             WaitFor(() => Played("Room Speakers") > 0);
-            Assert.Equal(0.35f, volume.MasterVolumeLevelScalar, 3);
+            Assert.Equal(0.05f, volume.MasterVolumeLevelScalar, 3);
             Assert.False(volume.Mute);
         }
 
