@@ -189,7 +189,7 @@ namespace NaudioPlayer
 
         /// <summary>
         /// Start builds reader, loop, samples, fader and WaveOutEvent. It needs notificationClient
-        /// from RegisterSpeakerNotificaitons, and it is skipped while TV_OFF_b is set or no WaveOut
+        /// from RegisterSpeakerNotifications, and it is skipped while TV_OFF_b is set or no WaveOut
         /// device exists. Stop runs whatever TV_OFF_b holds.
         /// </summary>
         public void PlayToggle(bool Stop = false)
@@ -260,7 +260,7 @@ namespace NaudioPlayer
             }
         }
 
-        public void RegisterSpeakerNotificaitons()
+        public void RegisterSpeakerNotifications()
         {
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug("");
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug(@"///      Endpoints Detected      \\\");
@@ -297,7 +297,7 @@ namespace NaudioPlayer
         /// <summary>
         /// Pair each call with one Register call before notificationClient is replaced.
         /// </summary>
-        public void UnRegisterSpeakerNotificaitons()
+        public void UnRegisterSpeakerNotifications()
         {
             deviceEnum.UnregisterEndpointNotificationCallback(notifyClient);
         }

@@ -129,7 +129,7 @@ namespace UltrasonicJoin_Tx
                 Speaker.SetVolume(Tx_Volume);
             }
             // Must run before PlayToggle, which reads the notificationClient created here.
-            Speaker.RegisterSpeakerNotificaitons();
+            Speaker.RegisterSpeakerNotifications();
             // "000000" means no valid PIN yet, so nothing plays until one arrives.
             if ((0 != String.Compare(StrRegisteredPinCode, "000000")))
             {
@@ -212,7 +212,7 @@ namespace UltrasonicJoin_Tx
                 // against whatever endpoint is current.
                 if (Speaker.notificationClient.TV_OFF_b)
                 {
-                    Speaker.UnRegisterSpeakerNotificaitons();
+                    Speaker.UnRegisterSpeakerNotifications();
                     Speaker.PlayToggle(Stop: true);
                     if (USE_PLAYBACK_DEVICE_SPECIFIED_IN_REGISTRY)
                     {
@@ -232,7 +232,7 @@ namespace UltrasonicJoin_Tx
                             System.Threading.Thread.Sleep((int)15);
                         }
                     }
-                    Speaker.RegisterSpeakerNotificaitons();
+                    Speaker.RegisterSpeakerNotifications();
                     if ((0 != String.Compare(StrRegisteredPinCode, "000000")))
                     {
                         Speaker.PlayToggle(Stop: false);
@@ -241,7 +241,7 @@ namespace UltrasonicJoin_Tx
             }
             // Shutdown follows the same order as a PIN change: fade, wait, then release the device
             // and the file.
-            Speaker.UnRegisterSpeakerNotificaitons();
+            Speaker.UnRegisterSpeakerNotifications();
             if (Speaker.Playing)
             {
                 Speaker.fader.BeginFadeOut(Fading_Duration);

@@ -109,8 +109,8 @@ namespace UltrasonicJoin.Tests
             // With no endpoint active, registration still succeeds and the device is followed.
             Devices("Unplugged|Desk Speakers");
             var speaker = new TonePlayer();
-            speaker.RegisterSpeakerNotificaitons();
-            speaker.UnRegisterSpeakerNotificaitons();
+            speaker.RegisterSpeakerNotifications();
+            speaker.UnRegisterSpeakerNotifications();
             speaker.notificationClient.OnDeviceStateChanged("{01}", DeviceState.Active);
             var waiting = new TonePlayer.NotificationClientImplementation("Desk Speakers", "{01}", true);
             waiting.OnDeviceStateChanged("{01}", DeviceState.Unplugged);
