@@ -46,7 +46,7 @@ namespace NaudioPlayer
         {
             UseAlternativePlaybackDevice = true;
             var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
-            MMDeviceCollection device = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
+            MMDeviceCollection devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
             int waveOutDevices = NAudio.Wave.WaveOut.DeviceCount;
             if (waveOutDevices > 0)
             {
@@ -56,12 +56,12 @@ namespace NaudioPlayer
                     if (string.Equals(DeviceName, deviceInfo.ProductName) || (deviceInfo.ProductName.Contains(DeviceName)) || DeviceName.Contains(deviceInfo.ProductName))
                     {
                         AlternativePlaybackDeviceNumber = waveOutDevice;
-                        for (int waveDevice = 0; waveDevice < device.Count; waveDevice++)
+                        for (int deviceIndex = 0; deviceIndex < devices.Count; deviceIndex++)
                         {
-                            if (string.Equals(DeviceName, device[waveDevice].FriendlyName) || (device[waveDevice].FriendlyName.Contains(DeviceName)) || DeviceName.Contains(device[waveDevice].FriendlyName))
+                            if (string.Equals(DeviceName, devices[deviceIndex].FriendlyName) || (devices[deviceIndex].FriendlyName.Contains(DeviceName)) || DeviceName.Contains(devices[deviceIndex].FriendlyName))
                             {
-                                AlternativePlaybackDevice = device[waveDevice];
-                                AlternativePlaybackDeviceID = device[waveDevice].ID;
+                                AlternativePlaybackDevice = devices[deviceIndex];
+                                AlternativePlaybackDeviceID = devices[deviceIndex].ID;
                             }
                         }
                         UseAlternativePlaybackDevice = AlternativePlaybackDevice != null;
@@ -86,8 +86,8 @@ namespace NaudioPlayer
             if (!UseAlternativePlaybackDevice)
             {
                 var enumerator = new MMDeviceEnumerator();
-                MMDeviceCollection device = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
-                if (device.Count > 0)
+                MMDeviceCollection devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
+                if (devices.Count > 0)
                 {
                     enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).AudioEndpointVolume.Mute = false;
                 }
@@ -125,8 +125,8 @@ namespace NaudioPlayer
         public bool WaitForAudioEndPoint()
         {
             var enumerator = new MMDeviceEnumerator();
-            MMDeviceCollection device = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
-            if (device.Count > 0)
+            MMDeviceCollection devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
+            if (devices.Count > 0)
             {
                 return true;
             }
@@ -149,8 +149,8 @@ namespace NaudioPlayer
         public float GetVolume()
         {
             var enumerator = new MMDeviceEnumerator();
-            MMDeviceCollection device = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
-            if (device.Count > 0)
+            MMDeviceCollection devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
+            if (devices.Count > 0)
             {
                 return enumerator.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).AudioEndpointVolume.MasterVolumeLevelScalar;
             }
@@ -167,8 +167,8 @@ namespace NaudioPlayer
                 if (!UseAlternativePlaybackDevice)
                 {
                     var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
-                    var device = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
-                    if (device.Count > 0)
+                    var devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active);
+                    if (devices.Count > 0)
                     {
                         enumerator.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).AudioEndpointVolume.MasterVolumeLevelScalar = PreviousVolume;
                     }
@@ -265,9 +265,9 @@ namespace NaudioPlayer
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug("");
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug(@"///      Endpoints Detected      \\\");
             // Unplugged endpoints are included so the log lists them too.
-            var enumerator = deviceEnum.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active | NAudio.CoreAudioApi.DeviceState.Unplugged);
+            var endpoints = deviceEnum.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active | NAudio.CoreAudioApi.DeviceState.Unplugged);
 
-            foreach (var endpoint in enumerator)
+            foreach (var endpoint in endpoints)
             {
                 UltrasonicJoin_Logger.UltrasonicJoinLog.Debug(endpoint.FriendlyName.ToString() + " - " + endpoint.State.ToString());
             }
@@ -280,14 +280,14 @@ namespace NaudioPlayer
 
             var currentID = UseAlternativePlaybackDevice ? AlternativePlaybackDeviceID : defaultExists ? deviceEnum.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).ID : "";
 
-            if (enumerator.Count == 0)
+            if (endpoints.Count == 0)
             {
                 currentID = "";
             }
 
             // Device name, ID and mode are fixed at registration, so after a device change
             // registration must run again to track the new one.
-            notificationClient = new NotificationClientImplementation((enumerator.Count > 0) ? currentDevice : "", currentID, UseAlternativePlaybackDevice);
+            notificationClient = new NotificationClientImplementation((endpoints.Count > 0) ? currentDevice : "", currentID, UseAlternativePlaybackDevice);
             notifyClient = notificationClient;
 
             // Callbacks only set TV_OFF_b, which the transmitter loop polls.
@@ -313,11 +313,11 @@ namespace NaudioPlayer
         {
             public NotificationClientImplementation(string DefaultDevice_Created, string AlternativePlaybackDeviceID_t, bool UseAlternativePlaybackDevice_t)
             {
-                var device_li = new NAudio.CoreAudioApi.MMDeviceEnumerator();
-                List<MMDevice> d = device_li.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active).ToList();
+                var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+                List<MMDevice> activeDevices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active).ToList();
                 // With no active endpoint the name says so, and the ID is still kept so that the
                 // device's return is seen.
-                if (d.Count > 0)
+                if (activeDevices.Count > 0)
                 {
                     DeviceCreatedName = DefaultDevice_Created;
                     AlternativePlaybackDeviceID = AlternativePlaybackDeviceID_t;
