@@ -269,13 +269,13 @@ namespace NaudioPlayer
 
             foreach (var endpoint in endpoints)
             {
-                UltrasonicJoin_Logger.UltrasonicJoinLog.Debug(endpoint.FriendlyName.ToString() + " - " + endpoint.State.ToString());
+                UltrasonicJoin_Logger.UltrasonicJoinLog.Debug(endpoint.FriendlyName + " - " + endpoint.State.ToString());
             }
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug(@"\\\                            ///");
 
             // A default endpoint exists only while some render endpoint is active.
             bool defaultExists = WaitForAudioEndPoint();
-            var currentDevice = UseAlternativePlaybackDevice ? AlternativePlaybackDevice.FriendlyName.ToString() : defaultExists ? deviceEnum.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).FriendlyName.ToString() : "";
+            var currentDevice = UseAlternativePlaybackDevice ? AlternativePlaybackDevice.FriendlyName : defaultExists ? deviceEnum.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).FriendlyName : "";
             UltrasonicJoin_Logger.UltrasonicJoinLog.Debug("Using: " + currentDevice);
 
             var currentID = UseAlternativePlaybackDevice ? AlternativePlaybackDeviceID : defaultExists ? deviceEnum.GetDefaultAudioEndpoint(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).ID : "";

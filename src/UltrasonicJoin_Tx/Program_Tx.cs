@@ -55,7 +55,6 @@ namespace UltrasonicJoin_Tx
             // The beacon WAV sits in the folder resolved by CheckLogKeys and is rewritten on every
             // PIN change.
             string filename = recordPath + @"\" + "UltrasonicJoinHub.wav";
-            string AlternativePlaybackDevice = (string)UltrasonicJoin_Logger.UltrasonicJoinLog.RegGetValue_LocalMachine(UltrasonicJoin_Logger.UltrasonicJoinLog.WPCRegKey, "PlaybackDevice", "");
             string StrRegisteredPinCode = (string)UltrasonicJoin_Logger.UltrasonicJoinLog.RegGetValue(UltrasonicJoin_Logger.UltrasonicJoinLog.UniteRegKey, "CurrentPin", PINString);
             string volumeString = (string)UltrasonicJoin_Logger.UltrasonicJoinLog.RegGetValue_LocalMachine(UltrasonicJoin_Logger.UltrasonicJoinLog.WPCRegKey, "Volume", "" + (WPC_WavFile_Amplitude));
             // "Volume" is the beacon amplitude passed to CreateBeacon. An empty result (missing
@@ -115,7 +114,7 @@ namespace UltrasonicJoin_Tx
             // Polls every 15 ms until at least one active render endpoint exists.
             while (!Speaker.WaitForAudioEndPoint()) //It returns TRUE only if a playback device was found
             {
-                Thread.Sleep((int)15);
+                Thread.Sleep(15);
             }
 
             // Unmute and volume go to the matched registry device if there is one, otherwise to
@@ -221,7 +220,7 @@ namespace UltrasonicJoin_Tx
                         // is present again.
                         while (!Speaker.EnableAlternativePlaybackDevice((string)UltrasonicJoin_Logger.UltrasonicJoinLog.RegGetValue_LocalMachine(UltrasonicJoin_Logger.UltrasonicJoinLog.WPCRegKey, "PlaybackDevice", "")))
                         {
-                            System.Threading.Thread.Sleep((int)15);
+                            System.Threading.Thread.Sleep(15);
                         }
                     }
                     else
@@ -229,7 +228,7 @@ namespace UltrasonicJoin_Tx
                         UltrasonicJoin_Logger.UltrasonicJoinLog.Debug("Waiting for Playback Device");
                         while (!Speaker.WaitForAudioEndPoint()) //It returns TRUE only if a playback device was found
                         {
-                            System.Threading.Thread.Sleep((int)15);
+                            System.Threading.Thread.Sleep(15);
                         }
                     }
                     Speaker.RegisterSpeakerNotifications();
